@@ -159,7 +159,8 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
             }
             // calculate the product of the spectra of the two images (the product of one image with itself, if 'useSecondImage' not set) 
             this.ripl.Complex.MultiplyCC(img1F, img2F);
-            img2F.Dispose();
+            if (this.useSecondImage)
+                img2F.Dispose();
 
             return img1F;
         }
