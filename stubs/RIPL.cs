@@ -116,8 +116,9 @@ namespace Rendario.Imaging.gen
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
                 {
-                    sums[ring(x, y)] += img[x, y];
-                    pixels[ring(x, y)]++;
+                    int r = ring(x, y);
+                    sums[r] += img[x, y];
+                    pixels[r]++;
                 }
             return sums.Select((sum, r) => pixels[r] == 0 ? 0.0 : sum / pixels[r]).ToArray();
         }
