@@ -101,6 +101,8 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
                 // convert image to floating point type and subtract its gaussian mask or its average
                 Rendario.Imaging.gen.RawImageDescriptor2 floatDesc = MakeFloatDescriptor(this.image.Descriptor.Width, this.image.Descriptor.Height);
                 Rendario.Imaging.gen.IRawImage2 iimg1F = this.ripl.Conversions.RecodeEx(this.image, floatDesc, null, null);
+                if (this.biassedImage != null)
+                    this.biassedImage.Dispose(); // the previous call's
                 if (this.maskingSigma >= 0.5)
                 {
                     Rendario.Imaging.gen.IRawImage2 mask = this.ripl.Filters.GaussEx(iimg1F, this.maskingSigma);
@@ -132,6 +134,8 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
                     // have the same width and height.
                     Rendario.Imaging.gen.RawImageDescriptor2 floatDesc = MakeFloatDescriptor(this.image.Descriptor.Width, this.image.Descriptor.Height);
                     Rendario.Imaging.gen.IRawImage2 iimg2F = this.ripl.Conversions.RecodeEx(this.secondImage, floatDesc, null, null);
+                    if (this.biassedSecondImage != null)
+                        this.biassedSecondImage.Dispose(); // the previous call's
                     if (this.maskingSigma >= 0.5)
                     {
                         Rendario.Imaging.gen.IRawImage2 mask = this.ripl.Filters.GaussEx(iimg2F, this.maskingSigma);
@@ -329,8 +333,8 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
         }
 
         /// <summary>
-        /// Only the input images are disposed here; the biassed intermediates and the RIPL instance
-        /// are left as they are.
+        /// The input images and the biassed intermediates are disposed here; the RIPL instance is
+        /// left as it is.
         /// </summary>
         public void Dispose()
         {
@@ -341,6 +345,14 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
             if (this.secondImage != null)
             {
                 this.secondImage.Dispose();
+            }
+            if (this.biassedImage != null)
+            {
+                this.biassedImage.Dispose();
+            }
+            if (this.biassedSecondImage != null)
+            {
+                this.biassedSecondImage.Dispose();
             }
         }
     }
@@ -384,7 +396,9 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
         public double Calculate(Rendario.Imaging.RawImage image)
         {
             IRawImage2 iImage = image.ToIRawImage2();
-            // Each call replaces the evaluator's image without disposing the previous one.
+            // Each call replaces the evaluator's image, made here by the previous call, and disposes it.
+            if (this.ImageEvaluator.Image != null)
+                this.ImageEvaluator.Image.Dispose();
             this.ImageEvaluator.Image = iImage;
             
             double[] spectrum = this.ImageEvaluator.GetSpectrum();
