@@ -184,10 +184,10 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
 
             RendarioRectangle rect = new Rendario.Imaging.gen.RendarioRectangleClass();
             rect.left = 0; rect.right = border; rect.bottom = border; rect.top = 0;
-            Rendario.Imaging.gen.IRawImage2 left = this.ripl.Conversions.Cut(iimgF2, rect);
+            Rendario.Imaging.gen.IRawImage2 top = this.ripl.Conversions.Cut(iimgF2, rect);
 
             rect.bottom = iimgF2.Descriptor.Height; rect.top = iimgF2.Descriptor.Height - border;
-            Rendario.Imaging.gen.IRawImage2 right = this.ripl.Conversions.Cut(iimgF2, rect);
+            Rendario.Imaging.gen.IRawImage2 bottom = this.ripl.Conversions.Cut(iimgF2, rect);
 
             // At most 64 rings, and never more than half the corner size, so the ring averages
             // from CircularAverage are long enough to index.
@@ -199,23 +199,23 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
 
             // Rings are two pixels wide, matching the halved radius used in GetSpectrum2, so index
             // ii covers the same ring in both methods.
-            double[] cavleft = this.ripl.Statistics.CircularAverage(left, 2, origin);
+            double[] cavTop = this.ripl.Statistics.CircularAverage(top, 2, origin);
             // The bottom corner is cut upside down relative to the top one, so its average is
             // centred on its last row, where the zero frequency lies.
             origin.y = (double)(border - 1);
-            double[] cavright = this.ripl.Statistics.CircularAverage(right, 2, origin);
+            double[] cavBottom = this.ripl.Statistics.CircularAverage(bottom, 2, origin);
 
             for (int ii = 0; ii < count; ii++)
             {
                 // The two corner averages are summed before the root, so spec combines both
                 // quadrants' power into one amplitude per ring.
-                spec[ii] = Math.Sqrt(cavleft[ii] + cavright[ii]);
+                spec[ii] = Math.Sqrt(cavTop[ii] + cavBottom[ii]);
             }
 
             // clean up
             iimgF2.Dispose();
-            left.Dispose();
-            right.Dispose();
+            top.Dispose();
+            bottom.Dispose();
 
             return spec;
         }
