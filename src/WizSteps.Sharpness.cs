@@ -240,7 +240,7 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
             int border = Math.Min(width, height / 2);
             int count = Math.Min(SpectrumLength, border / 2);
             double[] spec = new double[count];
-            int[] eesSpec = new int[count];
+            int[] specCount = new int[count];
 
             Rendario.Imaging.gen.WriteAccessor wa = iimgF2.GetWriteAccess();
             // The raw float pointer assumes rows are packed with a stride equal to the width, as
@@ -266,7 +266,7 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
                     // against row height-jj, column ii. The geometric mean of the two makes the
                     // bin value symmetric in both quadrants.
                     spec[idx] = spec[idx] + Math.Sqrt((double)pfimg[jj + ii * width] * (double)pfimg[ii + jjj * width]);
-                    eesSpec[idx]++;
+                    specCount[idx]++;
                 }
             }
 
@@ -275,7 +275,7 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
                 // Every bin below count gets at least one sample, since idx 0 comes from jj=ii=0
                 // and each radius up to border is reached along a row, so the division never sees
                 // a zero count.
-                spec[ii] = Math.Sqrt(spec[ii] / eesSpec[ii]);
+                spec[ii] = Math.Sqrt(spec[ii] / specCount[ii]);
             }
 
             // clean up
