@@ -202,7 +202,7 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
             double[] cavTop = this.ripl.Statistics.CircularAverage(top, 2, origin);
             // The bottom corner is cut upside down relative to the top one, so its average is
             // centred on its last row, where the zero frequency lies.
-            origin.y = (double)(border - 1);
+            origin.y = border - 1;
             double[] cavBottom = this.ripl.Statistics.CircularAverage(bottom, 2, origin);
 
             for (int ii = 0; ii < count; ii++)
@@ -258,14 +258,14 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
                     // Ring index is the radius halved and rounded, so each bin spans two frequency
                     // steps. Example: at jj=3, ii=4 the radius is 5 and the bin is
                     // (int)(2.5+0.5)=3.
-                    int idx = (int)(Math.Sqrt((double)(jj * jj + ii * ii)) / 2.0 + 0.5);
+                    int idx = (int)(Math.Sqrt(jj * jj + ii * ii) / 2.0 + 0.5);
                     if (idx >= count)
                         continue;
 
                     // Pairs each sample with its mirror in the bottom rows: row ii, column jj
                     // against row height-jj, column ii. The geometric mean of the two makes the
                     // bin value symmetric in both quadrants.
-                    spec[idx] = spec[idx] + Math.Sqrt((double)pfimg[jj + ii * width] * (double)pfimg[ii + jjj * width]);
+                    spec[idx] += Math.Sqrt((double)pfimg[jj + ii * width] * (double)pfimg[ii + jjj * width]);
                     specCount[idx]++;
                 }
             }
@@ -297,7 +297,7 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
                 {
                     // Weights grow with the ring index, so energy at high frequencies, which
                     // increases as focus improves, counts more. Ring 0 always gets weight 0.
-                    s += Math.Sqrt((double)ii) * (spectrum[ii] - noiseLevel);
+                    s += Math.Sqrt(ii) * (spectrum[ii] - noiseLevel);
                     total += (spectrum[ii] - noiseLevel);
                 }
             }
@@ -305,7 +305,7 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
             {
                 for (int ii = 0; ii < spectrumLength; ii++)
                 {
-                    s += Math.Pow((double)ii, weightPower) * (spectrum[ii] - noiseLevel);
+                    s += Math.Pow(ii, weightPower) * (spectrum[ii] - noiseLevel);
                     total += (spectrum[ii] - noiseLevel);
                 }
             }
@@ -408,8 +408,7 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
             
             // A noise level of 0 and no normalisation make the result scale with image contrast,
             // which suits comparing frames of one focus series.
-            double sharpness = this.ImageEvaluator.GetSharpnessMeasure(0, spectrumLength, spectrum, 0.5, false);
-            return sharpness;
+            return this.ImageEvaluator.GetSharpnessMeasure(0, spectrumLength, spectrum, 0.5, false);
         }
         #endregion
     }
