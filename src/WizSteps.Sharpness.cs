@@ -26,7 +26,7 @@ namespace RENDARIO.Applications.AIA.AutoFocus.WizStepsSharpness
 
         private Rendario.Imaging.gen.RendarioRectangle regionOfInterest;
         private bool useSecondImage;
-        private Rendario.Imaging.gen.RIPL_FFT_Window fftWindow = (Rendario.Imaging.gen.RIPL_FFT_Window)1;
+        private Rendario.Imaging.gen.RIPL_FFT_Window fftWindow = Rendario.Imaging.gen.RIPL_FFT_Window.RIPL_FFT_WINDOW_NONE;
         private double maskingSigma;
         private Rendario.Imaging.gen.RIPL ripl;
 
